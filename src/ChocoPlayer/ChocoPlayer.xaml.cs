@@ -251,7 +251,7 @@ namespace Velrino.Multimedia {
                 if (core.NaturalVideoHeight != 0 && !Double.IsNaN(core.NaturalVideoHeight)) {
                     Height = core.NaturalVideoHeight + controllerHeight;
                 } else {
-                    Height = 20;
+                    Height = controllerHeight;
                 }
             }
             ResetState(S_Stopped);
