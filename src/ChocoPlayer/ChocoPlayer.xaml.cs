@@ -285,7 +285,7 @@ namespace Velrino.Multimedia {
         }
 
 
-        private void tickTimer_Ticked(object o, EventArgs sender) {
+        private void tickTimer_Ticked(object sender, EventArgs e) {
             if (state == S_Opening) {
                 TimeSpan span = DateTime.Now - opening;
                 if (span.TotalMilliseconds > 5000) {
