@@ -322,8 +322,7 @@ namespace Velrino.Multimedia {
 
         private void sldTimeline_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             if (state != S_Playing) {
-                double newval = e.NewValue;
-                core.Position = new TimeSpan(0, 0, 0, 0, (int)newval);
+                core.Position = new TimeSpan(0, 0, 0, 0, (int)e.NewValue);
                 tickTimer_Ticked(null, null);
             }
         }
