@@ -170,7 +170,7 @@ namespace Velrino.Multimedia {
             autoResize = false;
             controllable = true;
 
-            //S4v。MediaElement.LoadedBehaviorのセットを試みる
+            //MediaElement.LoadedBehaviorのセットを試みる
             //type.GetPropertyでnullならただ無視するだけ
             PropertyInfo pi = core.GetType().GetProperty("LoadedBehavior");
             if (pi != null) {
